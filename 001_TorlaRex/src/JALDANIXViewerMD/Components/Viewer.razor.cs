@@ -7,7 +7,6 @@ using Telerik.Blazor.Components;
 using Telerik.SvgIcons;
 using TorlaRex.Core.Models;
 using TorlaRex.Core.Services;
-using TorlaRex.Core.Shortcuts;
 using TorlaRex.Services;
 
 namespace TorlaRex.Components;
