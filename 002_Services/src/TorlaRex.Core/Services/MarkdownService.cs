@@ -57,7 +57,7 @@ namespace TorlaRex.Core.Services
         /// </summary>
         /// <param name="inline">The inline content.</param>
         /// <returns>The plain text.</returns>
-        internal static string GetPlainText(ContainerInline? inline)
+        private static string GetPlainText(ContainerInline? inline)
         {
             IEnumerable<string> parts = inline is null
                 ? Enumerable.Empty<string>()
