@@ -23,6 +23,8 @@ public sealed class ViewerTests : BunitContext
         _markdownPath = Path.Combine(_folder, "voorbeeld.md");
         File.WriteAllText(_markdownPath, CoreServicesTests.SampleMarkdown);
 
+        // The first export loads Open XML and the file watcher may be slow: one second is too short on CI.
+        DefaultWaitTimeout = TimeSpan.FromSeconds(15);
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddLogging();
         Services.AddTelerikBlazor();
@@ -68,7 +70,7 @@ public sealed class ViewerTests : BunitContext
         viewer.WaitForAssertion(() => Assert.Contains("mdr-app--dark", viewer.Find(".mdr-app").ClassName));
 
         File.WriteAllText(_markdownPath, "# Gewijzigd\n");
-        viewer.WaitForAssertion(() => Assert.Contains("Gewijzigd", viewer.Find("article.mdr-markdown").TextContent), TimeSpan.FromSeconds(5));
+        viewer.WaitForAssertion(() => Assert.Contains("Gewijzigd", viewer.Find("article.mdr-markdown").TextContent));
     }
 
     [Fact]
