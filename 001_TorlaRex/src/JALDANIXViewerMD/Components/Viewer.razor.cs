@@ -51,6 +51,7 @@ public class Viewer : ComponentBase, IDisposable
     private MarkdownDocumentModel? _document;
     private FileSystemWatcher? _watcher;
     private System.Timers.Timer? _reloadDebounce;
+    private readonly object _watchLock = new();
     private DotNetObjectReference<Viewer>? _selfReference;
     private bool _initialLoadStarted;
 
@@ -452,8 +453,11 @@ public class Viewer : ComponentBase, IDisposable
             };
             _watcher.Changed += (_, _) =>
             {
-                _reloadDebounce?.Stop();
-                _reloadDebounce?.Start();
+                lock (_watchLock)
+                {
+                    _reloadDebounce?.Stop();
+                    _reloadDebounce?.Start();
+                }
             };
         }
         catch (Exception ex)
@@ -466,8 +470,11 @@ public class Viewer : ComponentBase, IDisposable
     {
         _watcher?.Dispose();
         _watcher = null;
-        _reloadDebounce?.Dispose();
-        _reloadDebounce = null;
+        lock (_watchLock)
+        {
+            _reloadDebounce?.Dispose();
+            _reloadDebounce = null;
+        }
     }
 
     private async Task ReportSelfTestResultAsync()
