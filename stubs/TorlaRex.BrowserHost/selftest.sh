@@ -7,7 +7,9 @@ here="$(cd "$(dirname "$0")" && pwd)"
 work="$(mktemp -d)"
 host=""
 browser=""
-trap '[ -z "$browser" ] || kill "$browser" 2>/dev/null || true; [ -z "$host" ] || kill "$host" 2>/dev/null || true; rm -rf "$work"' EXIT
+# Chromium's helper processes may still write into its profile for a moment after it is stopped.
+trap '[ -z "$browser" ] || kill "$browser" 2>/dev/null || true; [ -z "$host" ] || kill "$host" 2>/dev/null || true
+      for _ in 1 2 3 4 5; do rm -rf "$work" 2>/dev/null && break; sleep 1; done' EXIT
 
 {
     echo "# Zelftest van de reader"
