@@ -149,8 +149,7 @@ public class Viewer : ComponentBase, IDisposable
         StateHasChanged();
         try
         {
-            var document = await MarkdownService.LoadAsync(filePath).ConfigureAwait(true);
-            _document = document;
+            _document = await MarkdownService.LoadAsync(filePath).ConfigureAwait(true);
 
             await RecentFilesService.AddAsync(_document.FilePath).ConfigureAwait(true);
             RecentFiles = RecentFilesService.GetRecentFiles();
